@@ -59,9 +59,11 @@ namespace TORTEZA.ReaderManager
                 return null;
             }
             Assembly objDLL = null;
+            Type[] objDLLTypes = null;
             try 
             {
                 objDLL = Assembly.LoadFile(p_strDLLFullPath);
+                objDLLTypes = objDLL.GetTypes();
             }
             catch (ReflectionTypeLoadException ex)
             {
@@ -80,19 +82,18 @@ namespace TORTEZA.ReaderManager
                     }
                     sb.AppendLine();
                 }
-                sb.ToString();
+                m_objLogFile.Error(sb.ToString());
             }
             catch(Exception ex)
             {
                 m_objLogFile.Error(ex.Message + "\n"+ ex.StackTrace);
             }
-            if (objDLL == null)
+            if (objDLLTypes == null)
             {
                 return null;
             }
             // Types are scanned in order and the first qualifying one is used. The name comparison
             // is exact and case-sensitive against the simple name, without the namespace.
-            Type[] objDLLTypes = objDLL.GetTypes();
             foreach (Type objType in objDLLTypes)
             {
                 try
