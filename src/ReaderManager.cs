@@ -159,7 +159,7 @@ namespace TORTEZA.ReaderManager
                     i++;
                 }
 
-                theMethod = _type.GetMethod(methodName, parameters);
+                theMethod = _type.GetMethod(methodName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static | BindingFlags.ExactBinding, null, parameters, null);
                 // The factory is built fresh on every call, so no instance is shared between
                 // calls.
                 constructor = _type.GetConstructor(System.Type.EmptyTypes);
