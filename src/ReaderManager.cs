@@ -98,7 +98,7 @@ namespace TORTEZA.ReaderManager
             {
                 try
                 {
-                    if (objType.Name.ToString().Equals(FactoryClassName))
+                    if (objType.Name.Equals(FactoryClassName))
                     {
                         if (objType.IsInterface == false)
                         {
