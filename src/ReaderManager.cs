@@ -141,7 +141,6 @@ namespace TORTEZA.ReaderManager
             MethodInfo theMethod = null;
             ConstructorInfo constructor = null;
             Object classInstance = null;
-            Type _type = p_type;
             Type[] parameters;
             int i = 0;
             try
@@ -159,10 +158,10 @@ namespace TORTEZA.ReaderManager
                     i++;
                 }
 
-                theMethod = _type.GetMethod(methodName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static | BindingFlags.ExactBinding, null, parameters, null);
+                theMethod = p_type.GetMethod(methodName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static | BindingFlags.ExactBinding, null, parameters, null);
                 // The factory is built fresh on every call, so no instance is shared between
                 // calls.
-                constructor = _type.GetConstructor(System.Type.EmptyTypes);
+                constructor = p_type.GetConstructor(System.Type.EmptyTypes);
                 classInstance = constructor.Invoke(null);
                 // The arguments are passed as given, in the same order used to build the type list
                 // above.
@@ -178,7 +177,6 @@ namespace TORTEZA.ReaderManager
                 theMethod = null;
                 constructor = null;
                 classInstance = null;
-                _type = null;
                 parameters = null;
             }
             return objReturn;
